@@ -53,6 +53,7 @@ namespace XServiceUpdater
             catch (Exception ex)
             {
                 Console.WriteLine("❌ Güncelleme hatası: " + ex.Message);
+                Environment.ExitCode = 1;
             }
 
             await Task.Delay(2000);

@@ -15,12 +15,14 @@ public class UpdaterTests
         return dir;
     }
 
-    static string Run(string dir, params string[] args)
+    static (string Output, int ExitCode) Run(string dir, params string[] args)
     {
         var psi = new ProcessStartInfo(Path.Combine(dir, "XServiceUpdater"), args) { RedirectStandardOutput = true };
         psi.Environment["TMPDIR"] = Directory.CreateTempSubdirectory().FullName;
         using var p = Process.Start(psi)!;
-        return p.StandardOutput.ReadToEnd();
+        var output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return (output, p.ExitCode);
     }
 
     // Serves body once on 127.0.0.1 and returns its URL.
@@ -53,8 +55,9 @@ public class UpdaterTests
             using (var w = new StreamWriter(a.CreateEntry("a.txt").Open())) w.Write("new");
             using (var w = new StreamWriter(a.CreateEntry("sub/b.txt").Open())) w.Write("b");
         }
-        var output = Run(dir, Serve(zip.ToArray()));
+        var (output, exitCode) = Run(dir, Serve(zip.ToArray()));
         Assert.Contains("Güncelleme tamamlandı", output);
+        Assert.Equal(0, exitCode);
         Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "a.txt")));
         Assert.Equal("b", File.ReadAllText(Path.Combine(dir, "sub", "b.txt")));
         Assert.Contains("XService started in " + dir, output);
@@ -63,11 +66,12 @@ public class UpdaterTests
     [Fact]
     public void FailuresAreReportedAndStartNothing()
     {
-        Assert.Contains("İndirme adresi belirtilmedi", Run(Install()));
+        Assert.Contains("İndirme adresi belirtilmedi", Run(Install()).Output);
         foreach (var url in new[] { "http://127.0.0.1:1/update.zip", Serve(new byte[] { 1, 2, 3 }) })
         {
-            var output = Run(Install(), url);
+            var (output, exitCode) = Run(Install(), url);
             Assert.Contains("Güncelleme hatası", output);
+            Assert.NotEqual(0, exitCode);
             Assert.DoesNotContain("XService started", output);
         }
     }
